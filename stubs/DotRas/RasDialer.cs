@@ -211,7 +211,6 @@ namespace DotRas
 
         public void Dispose()
         {
-            EnableRaisingEvents = false;
             lock (watchers)
             {
                 watchers.Remove(this);
