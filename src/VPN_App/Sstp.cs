@@ -29,9 +29,8 @@ namespace VPN_App
                 phoneBook.Open(phoneBookPath);
                 foreach (string entryName in entryNames)
                 {
-                    if (phoneBook.Entries.Contains(entryName))
+                    if (phoneBook.Entries.Remove(entryName))
                     {
-                        phoneBook.Entries.Remove(entryName);
                         Log.Information($"Phonebook entry {entryName} deleted");
                     }
                 }
