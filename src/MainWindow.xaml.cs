@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -70,7 +71,7 @@ namespace GaldaRia
         public MainWindow()
         {
             // AutoUpdater of https://github.com/ravibpatel/AutoUpdater.NET
-            AutoUpdater.Start("http://updates.example/VPNAPP/UpdateInfo.xml");
+            AutoUpdater.Start("https://updates.example/VPNAPP/UpdateInfo.xml");
             AutoUpdater.HttpUserAgent = "AutoUpdater";
             AutoUpdater.RunUpdateAsAdmin = false;       
 
@@ -98,6 +99,7 @@ namespace GaldaRia
                 System.Windows.MessageBox.Show(message, "GaldaRia: Error", MessageBoxButton.OK, MessageBoxImage.Stop);
                 // https://stackoverflow.com/questions/6321992/wpf-shut-down-program-with-code
                 System.Windows.Application.Current.Shutdown();
+                return;
             }
             
             Log.Logger = new LoggerConfiguration()
@@ -233,8 +235,10 @@ namespace GaldaRia
             catch (Exception ex)
             {
                 Log.Error(ex.ToString());
-                StatusTextBox.AppendText(ex.ToString());
-                StatusTextBox.ScrollToEnd();
+                this.Dispatcher.BeginInvoke((ThreadStart)delegate {
+                    StatusTextBox.AppendText(ex.ToString());
+                    StatusTextBox.ScrollToEnd();
+                });
             }
         }
 
@@ -345,7 +349,7 @@ namespace GaldaRia
 
             if (Properties.Settings.Default.savepassword)
             {
-                UserPasswordBox.Password = Properties.Settings.Default.password;
+                UserPasswordBox.Password = UnprotectPassword(Properties.Settings.Default.password);
                 SavePasswordCheckBox.IsChecked = true;
             }
 
@@ -450,6 +454,7 @@ namespace GaldaRia
             }
 
             args.Cancel = true;
+            forcedDisconnection = true; // Closing. Intentional.
 
             Log.Information("Disconnecting. Please wait...");
             StatusTextBox.AppendText("Disconnecting. Please wait...\r\n");
@@ -483,6 +488,7 @@ namespace GaldaRia
             watcher.Disconnected += (sender, e) =>
             {
                 Log.Information("Disconnection event received");
+                if (dialer == null) return;     // Nothing dialed yet: another connection dropped.
                 
                 if (forcedDisconnection) {
                     Log.Information("Intended disconnection detected. Connection will not be tried again.");
@@ -500,12 +506,12 @@ namespace GaldaRia
                 } else {
                     Log.Information("Unintended disconnection detected. Attempt to reconnect shortly.");
 
-                    this.Dispatcher.BeginInvoke((ThreadStart)delegate {
+                    this.Dispatcher.BeginInvoke((ThreadStart)async delegate {
                         if (!StatusTextBox.Text.Contains("Disconnected!!!"))
                         {
                             StatusTextBox.AppendText("Disconnected!!!");
                             StatusTextBox.ScrollToEnd();
-                            Thread.Sleep(2000);
+                            await Task.Delay(2000);
                             StatusTextBox.Clear();
                         }
                     });
@@ -608,10 +614,29 @@ namespace GaldaRia
 
         private void SavePasswordCheckBox_Check(object sender, RoutedEventArgs e)
         {
-            Properties.Settings.Default.password = UserPasswordBox.Password;
+            Properties.Settings.Default.password = ProtectPassword(UserPasswordBox.Password);
 
             Properties.Settings.Default.savepassword = true;
             Properties.Settings.Default.Save();
+        }
+
+        private static string ProtectPassword(string password)
+        {
+            // Readable by this Windows user only (DPAPI), never saved in plain text.
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+        }
+
+        private static string UnprotectPassword(string savedPassword)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(savedPassword), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception ex) when (ex is FormatException || ex is CryptographicException)
+            {
+                // Saved in plain text by an earlier version; ticking the box in Window_Initialized saves it again protected.
+                return savedPassword;
+            }
         }
 
         private void SaveUserCheckBox_Uncheck(object sender, RoutedEventArgs e)
@@ -645,7 +670,7 @@ namespace GaldaRia
         {
             if (SavePasswordCheckBox.IsChecked == true)
             {
-                Properties.Settings.Default.password = UserPasswordBox.Password;
+                Properties.Settings.Default.password = ProtectPassword(UserPasswordBox.Password);
                 Properties.Settings.Default.Save();
             }
         }
