@@ -143,7 +143,7 @@ namespace GaldaRia
 
             // Check SSTP, Reinstall if SSTP Not Comm.
             Log.Debug("Checking SSTP ...");
-            var certificate = new Sstp();
+            var sstp = new Sstp();
             Log.Debug("SSTP Checked");
 
             // Purge Old Phonebook Entry, Reinstall Phonebook Entry.
@@ -156,13 +156,13 @@ namespace GaldaRia
                 "MideMex-Singapore",
                 "MideMex-HongKong"
             };
-            certificate.DeleteEntries(PhoneBook, entrytobedeleted);
+            sstp.DeleteEntries(PhoneBook, entrytobedeleted);
             Log.Debug("Previous Phonebook Entries DELETED.");
 
             Log.Debug("Checking Phonebook entry ...");
-            certificate.AddEntry(PhoneBook, "LT SAMBO-Korea", "gvpn.example");
-            certificate.AddEntry(PhoneBook, "LT SAMBO-Singapore", "vpn-sg.example");
-            certificate.AddEntry(PhoneBook, "LT SAMBO-HongKong", "vpn-hk.example");
+            sstp.AddEntry(PhoneBook, "LT SAMBO-Korea", "gvpn.example");
+            sstp.AddEntry(PhoneBook, "LT SAMBO-Singapore", "vpn-sg.example");
+            sstp.AddEntry(PhoneBook, "LT SAMBO-HongKong", "vpn-hk.example");
             Log.Debug("Phonebook entry Checked");
 
             // Watch for all changes to RAS connections and update as necessary
