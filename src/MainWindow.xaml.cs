@@ -311,7 +311,7 @@ namespace GaldaRia
 
             if (IntendedConnect)
             {
-                // IntentedConnect TRUE ... Need user interface to re-enable
+                // IntendedConnect TRUE ... Need user interface to re-enable
                 if (!e.Connected)
                 {
                     DialButton.IsEnabled = true;
@@ -321,7 +321,7 @@ namespace GaldaRia
             } 
             else
             {
-                // IntentedConnect FALSE ... Enable User Interface if fail to re-connect.
+                // IntendedConnect FALSE ... Enable User Interface if fail to re-connect.
                 if (e.Cancelled) 
                 {
                     DialButton.IsEnabled = true;
