@@ -551,10 +551,10 @@ namespace GaldaRia
 
         private void SetRouteViaVPN(string entryName)
         {
-            var nNwkInterface = new NwkInterface();
+            var nwkInterface = new NwkInterface();
 
             string nwknicAddress = "<not found>";
-            NetworkInterface nwknic = nNwkInterface.FindNetworkInterfaceByIfName(entryName);
+            NetworkInterface nwknic = nwkInterface.FindNetworkInterfaceByIfName(entryName);
             if (nwknic != null)
             {
                 foreach (UnicastIPAddressInformation ip in nwknic.GetIPProperties().UnicastAddresses)
