@@ -574,8 +574,8 @@ namespace GaldaRia
                 statusstring = $"Interface {nwknic.NetworkInterfaceType.ToString()} {entryName}: {nwknicAddress}\r\n";
             } else
             {
-                logstring = $"Interface {"<not found>"} {entryName}: {nwknicAddress}";
-                statusstring = $"Interface {"<not found>"} {entryName}: {nwknicAddress}\r\n";
+                logstring = $"Interface <not found> {entryName}: {nwknicAddress}";
+                statusstring = $"Interface <not found> {entryName}: {nwknicAddress}\r\n";
             }
             Log.Information(logstring);
             StatusTextBox.AppendText(statusstring);
